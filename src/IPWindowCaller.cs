@@ -33,10 +33,10 @@ namespace Ixdevex.Viewer
 		   // Fields must be read in exactly this order; a read out of order would misparse every
 		   // field after it.
 		   windowID = message.ReadInt32();
-		   IClassified window = message.ReadIClassified();
+		   IClassified content = message.ReadIClassified();
 		   Layout layout = (Layout) message.ReadIReference().DeReference(null);
 		   string viewID = message.ReadString();
-                   ui.GetWindow(windowID).Show(window, layout, viewID);
+                   ui.GetWindow(windowID).Show(content, layout, viewID);
 
                    // Every reply except GetWorkspace reuses the PW_GetVisibles type; only the
                    // appended payload differs per command.
@@ -94,12 +94,12 @@ namespace Ixdevex.Viewer
 		   windowID = message.ReadInt32();
 		   Persistent p = message.ReadIReference().DeReference(null);
 
-		   bool schanged = ui.GetWindow(windowID).SetFocus(p);
+		   bool focusChanged = ui.GetWindow(windowID).SetFocus(p);
 
 		   response = new Message(MessageType.PW_GetVisibles);
 		   // Appends whether the focus actually moved, so the caller can tell a no-op from a
 		   // change.
-		   response.Append(schanged);
+		   response.Append(focusChanged);
 
 		   break;
                  case MessageType.IPWindow_SetFocus2:
@@ -107,10 +107,10 @@ namespace Ixdevex.Viewer
 		   p = message.ReadIReference().DeReference(null);
 		   IIxdevexList search = (IIxdevexList) message.ReadIClassified();
 
-		   schanged = ui.GetWindow(windowID).SetFocus(p, search);
+		   focusChanged = ui.GetWindow(windowID).SetFocus(p, search);
 
 		   response = new Message(MessageType.PW_GetVisibles);
-		   response.Append(schanged);
+		   response.Append(focusChanged);
 
 		   break;
 		case MessageType.IPWindow_SetFocusToUI:
