@@ -24,10 +24,9 @@ namespace Ixdevex.Viewer
             int windowID;
 	    string paneID;
 
-	    MessageType messageType = message.MessageType;
             UserInterface ui = session.UI;
 
-	    switch(messageType)
+	    switch(message.MessageType)
 	    {
 		case MessageType.IPWindow_Show:
 		   // Fields must be read in exactly this order; a read out of order would misparse every
@@ -145,7 +144,7 @@ namespace Ixdevex.Viewer
 		   // Cast throws InvalidCastException if the window does not implement IStyled.
 		   LayoutStyle layoutStyle = ((IStyled) ui.GetWindow(windowID)).LayoutStyle;
 		   response = new Message(MessageType.PW_GetVisibles);
-		   response.Append((IReference) layoutStyle);
+		   response.Append(layoutStyle);
 		   break;
 		case MessageType.IPWindow_SetLayoutStyle:
 		   windowID = message.ReadInt32();

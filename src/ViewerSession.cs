@@ -68,8 +68,7 @@ namespace Ixdevex.Viewer {
 			if (isSystemSession) liveInternet = returnMessage.ReadMessage();
 			session.InitialiseSession(connection, ui);
 			connection.SessionThreadContext = SessionThreadContext;
-			Message cloneMessage = liveInternet.DecompressToClone();
-			Internet.DeserialiseTheInternet(cloneMessage);
+			Internet.DeserialiseTheInternet(liveInternet.DecompressToClone());
 			// An empty environment reference falls back to the system environment.
 			session.CurrentEnvironment = environmentRef != Reference.Empty ? (Environment)environmentRef.DeReference(null) : The.Domain.SystemEnvironment;
 			Package runningPackage = isSystemSession ? The.Domain.IxdevexPackage : (Package)packageRef.DeReference(null);
@@ -82,8 +81,7 @@ namespace Ixdevex.Viewer {
 		}
 
 		public override ExecutionResult Commit() {
-			Execution execution = ActiveExecution;
-			CommitData cData = execution.CommitData;
+			CommitData cData = ActiveExecution.CommitData;
 			if (cData.ModifiedObjects.Count == 0)
 				return ExecutionResult.NoActionResult;				// No modified objects - no commit required
 
